@@ -352,7 +352,9 @@ namespace RevitAddonUpdater.Core
                         return false;
                     }
 
-                    switch (Path.GetExtension(path).ToLowerInvariant())
+                    // A `.part` file is judged by the name it gets once complete.
+                    var name = path.EndsWith(".part", StringComparison.OrdinalIgnoreCase) ? Path.GetFileNameWithoutExtension(path) : path;
+                    switch (Path.GetExtension(name).ToLowerInvariant())
                     {
                         case ".msi": return StartsWith(header, read, MsiSignature);
                         case ".exe": return StartsWith(header, read, ExeSignature);
