@@ -8,7 +8,7 @@ namespace RevitAddonUpdater
     {
         /// <summary>Started by the add-in's launcher with the update it found.</summary>
         [STAThread]
-        private static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             Log.Start("Updater " + typeof(Program).Assembly.GetName().Version + " started.");
             var options = Options.Parse(args);

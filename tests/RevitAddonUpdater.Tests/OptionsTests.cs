@@ -31,10 +31,13 @@ namespace RevitAddonUpdater.Tests
             Assert.Equal("New from Acme", options.OptionalHeading);
             Assert.Equal(Color.FromArgb(0x10, 0x20, 0x30), options.Ui.SurfaceColor);
             Assert.Equal(new UiPack().AccentColor, options.Ui.AccentColor);
-            using (var window = new UpdateForm(options))
+            WindowThread.Run(() =>
             {
-                Assert.Equal(options.Ui.SurfaceColor, window.BackColor);
-            }
+                using (var window = new UpdateForm(options))
+                {
+                    Assert.Equal(options.Ui.SurfaceColor, window.BackColor);
+                }
+            });
         }
 
         [Fact]
