@@ -24,7 +24,7 @@ namespace RevitAddonUpdater.Tests
             Assert.False(File.Exists(old));
             Assert.True(File.Exists(recent));
             File.Delete(recent);
-            Assert.Contains(header, File.ReadAllText(Path.Combine(Log.Directory, "updater-" + DateTime.Now.ToString("yyyyMMdd") + ".log")));
+            Assert.Contains(header, File.ReadAllText(WindowTests.TodaysLog()));
         }
     }
 }

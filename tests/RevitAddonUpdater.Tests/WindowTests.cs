@@ -37,7 +37,7 @@ namespace RevitAddonUpdater.Tests
             }
         }
 
-        private static string TodaysLog()
+        internal static string TodaysLog()
         {
             return Path.Combine(Log.Directory, "updater-" + DateTime.Now.ToString("yyyyMMdd") + ".log");
         }
