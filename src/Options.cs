@@ -43,7 +43,7 @@ namespace RevitAddonUpdater.Core
             options.Ui.LoadFile(uiFile);
 
             // An explicit, non-blank argument wins and is written through to the UI
-            // pack; an omitted one takes the UI pack's text.
+            // pack; an omitted or blank one takes the UI pack's text.
             Apply(titlePrimary, (v) => { options.TitlePrimary = v; options.Ui.TitlePrimary = v; });
             Apply(titleAccent, (v) => { options.TitleAccent = v; options.Ui.TitleAccent = v; });
             Apply(requiredHeading, (v) => { options.RequiredHeading = v; options.Ui.UpdateRequiredHeading = v; });
@@ -51,12 +51,12 @@ namespace RevitAddonUpdater.Core
             Apply(optionalHeading, (v) => { options.OptionalHeading = v; options.Ui.UpdateAvailableHeading = v; });
             Apply(optionalBody, (v) => { options.OptionalBody = v; options.Ui.UpdateAvailableMessage = v; });
 
-            if (titlePrimary == null) options.TitlePrimary = options.Ui.TitlePrimary;
-            if (titleAccent == null) options.TitleAccent = options.Ui.TitleAccent;
-            if (requiredHeading == null) options.RequiredHeading = options.Ui.UpdateRequiredHeading;
-            if (requiredBody == null) options.RequiredBody = options.Ui.UpdateRequiredMessage;
-            if (optionalHeading == null) options.OptionalHeading = options.Ui.UpdateAvailableHeading;
-            if (optionalBody == null) options.OptionalBody = options.Ui.UpdateAvailableMessage;
+            if (string.IsNullOrWhiteSpace(titlePrimary)) options.TitlePrimary = options.Ui.TitlePrimary;
+            if (string.IsNullOrWhiteSpace(titleAccent)) options.TitleAccent = options.Ui.TitleAccent;
+            if (string.IsNullOrWhiteSpace(requiredHeading)) options.RequiredHeading = options.Ui.UpdateRequiredHeading;
+            if (string.IsNullOrWhiteSpace(requiredBody)) options.RequiredBody = options.Ui.UpdateRequiredMessage;
+            if (string.IsNullOrWhiteSpace(optionalHeading)) options.OptionalHeading = options.Ui.UpdateAvailableHeading;
+            if (string.IsNullOrWhiteSpace(optionalBody)) options.OptionalBody = options.Ui.UpdateAvailableMessage;
 
             return options;
         }
